@@ -134,10 +134,13 @@ public static class Program
                 numbers.CopyTo(terrain.m_terrainDepth, 0);
                 terrain.Regenerate();
                 break;
-            case "screen" when water != null:
-                float[] depth = water.m_waterSurface.material.GetFloatArray(Shader.PropertyToID("_depth"));
-                Console.WriteLine("_depth NW NE SE SW: " + string.Join("  ", depth.Select(value => value.ToString("0.000"))));
-                Console.WriteLine("Water height at the player: " + water.GetWaterSurface(world.m_player.transform.position, 1f).ToString("0.000"));
+            case "screen":
+                if (water != null)
+                {
+                    float[] depth = water.m_waterSurface.material.GetFloatArray(Shader.PropertyToID("_depth"));
+                    Console.WriteLine("_depth NW NE SE SW: " + string.Join("  ", depth.Select(value => value.ToString("0.000"))));
+                    Console.WriteLine("Water height at the player: " + water.GetWaterSurface(world.m_player.transform.position, 1f).ToString("0.000"));
+                }
                 world.Frame(time, true);
                 break;
             case "quit":
