@@ -4,8 +4,6 @@ using System.Text;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security;
-using System.Security.Permissions;
 using System;
 using BepInEx;
 using BepInEx.Configuration;
@@ -121,14 +119,14 @@ public sealed class Plugin : BaseUnityPlugin
     private static class WaveAmplitudePatch
     {
         [HarmonyTranspiler]
-        private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(
-            System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+        private static IEnumerable<CodeInstruction> Transpiler(
+            IEnumerable<CodeInstruction> instructions)
         {
             MethodInfo lerp = AccessTools.Method(typeof(Mathf), "Lerp", new[] {
                 typeof(float), typeof(float), typeof(float)});
             MethodInfo lerpUnclamped = AccessTools.Method(typeof(Mathf), "LerpUnclamped", new[] {
                 typeof(float), typeof(float), typeof(float)});
-            var result = new System.Collections.Generic.List<CodeInstruction>();
+            var result = new List<CodeInstruction>();
             int replacements = 0;
             foreach (CodeInstruction instruction in instructions)
             {
