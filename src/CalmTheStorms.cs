@@ -471,7 +471,7 @@ public sealed class Plugin : BaseUnityPlugin
         for (int i = 0; i < 4; i++)
         {
             tile.Vanilla[i] = Mathf.Clamp01(live[i] / 10f);
-            tile.Ocean[i] = (int)corners[BiomeCornerOrder[i]].Biome == 256;
+            tile.Ocean[i] = corners[BiomeCornerOrder[i]].Biome == Heightmap.Biome.Ocean;
         }
         Apply(water, tile);
     }
