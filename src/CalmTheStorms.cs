@@ -630,9 +630,9 @@ internal static class WaveRules
     {
         x = Math.Max(0f, Math.Min(1f, x));
         z = Math.Max(0f, Math.Min(1f, z));
-        float north = corners[3] + (corners[2] - corners[3]) * x;
-        float south = corners[0] + (corners[1] - corners[0]) * x;
-        return north + (south - north) * z;
+        float south = corners[3] + (corners[2] - corners[3]) * x;
+        float north = corners[0] + (corners[1] - corners[0]) * x;
+        return south + (north - south) * z;
     }
 
     internal static float ConstantDepth(float[] corners)
