@@ -420,7 +420,7 @@ public sealed class Plugin : BaseUnityPlugin
                 return;
             }
             int updateRevision = package.ReadInt();
-            bool server = package.ReadBool();
+            bool enabled = package.ReadBool();
             float nonOcean = package.ReadSingle();
             float ocean = package.ReadSingle();
             if (!WaveRules.ValidMultiplier(nonOcean) || !WaveRules.ValidMultiplier(ocean) ||
@@ -428,7 +428,7 @@ public sealed class Plugin : BaseUnityPlugin
             {
                 return;
             }
-            SetEffective(server, nonOcean, ocean); revision = updateRevision; received = true;
+            SetEffective(enabled, nonOcean, ocean); revision = updateRevision; received = true;
             var ack = new ZPackage(); ack.Write(2); ack.Write(Protocol); ack.Write(revision);
             Send(rpc, ack);
         }
