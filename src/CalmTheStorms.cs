@@ -284,13 +284,13 @@ public sealed class Plugin : BaseUnityPlugin
 
     private void ServerTick(ZNet net)
     {
-        float changedNonOcean = nonOceanSetting.Value;
-        float changedOcean = oceanSetting.Value;
-        if (WaveRules.ValidMultiplier(changedNonOcean) && WaveRules.ValidMultiplier(changedOcean) &&
-            (active != enabledSetting.Value || nonOceanMultiplier != changedNonOcean ||
-             oceanMultiplier != changedOcean || revision == 0))
+        float nonOcean = nonOceanSetting.Value;
+        float ocean = oceanSetting.Value;
+        if (WaveRules.ValidMultiplier(nonOcean) && WaveRules.ValidMultiplier(ocean) &&
+            (active != enabledSetting.Value || nonOceanMultiplier != nonOcean ||
+             oceanMultiplier != ocean || revision == 0))
         {
-            SetEffective(enabledSetting.Value, changedNonOcean, changedOcean); revision++;
+            SetEffective(enabledSetting.Value, nonOcean, ocean); revision++;
             foreach (Peer state in peers.Values)
             {
                 if (state.Ack == revision - 1)
