@@ -24,7 +24,7 @@ public sealed class Plugin : BaseUnityPlugin
     private static readonly FieldInfo OneDepthField = AccessTools.Field(typeof(WaterVolume), "m_oneDepth");
     private static readonly FieldInfo BiomesField = AccessTools.Field(typeof(Heightmap), "m_cornerBiomes");
     private static readonly int[] BiomeCornerOrder = { 2, 3, 1, 0 };
-    private static readonly int DepthShader = Shader.PropertyToID("_depth");
+    private static readonly int DepthPropertyId = Shader.PropertyToID("_depth");
     private static Plugin instance;
     private ConfigEntry<bool> enabledSetting;
     private ConfigEntry<bool> overlaySetting;
@@ -487,7 +487,7 @@ public sealed class Plugin : BaseUnityPlugin
         OneDepthField.SetValue(water, WaveRules.ConstantDepth(depth));
         if (water.m_waterSurface != null)
         {
-            water.m_waterSurface.material.SetFloatArray(DepthShader, depth);
+            water.m_waterSurface.material.SetFloatArray(DepthPropertyId, depth);
         }
     }
 
