@@ -414,7 +414,7 @@ public sealed class Plugin : BaseUnityPlugin
         }
         try
         {
-            if (package.Size() != sizeof(int) * 3 + 1 + sizeof(float) * 2 ||
+            if (package.Size() != sizeof(int) * 3 + sizeof(bool) + sizeof(float) * 2 ||
                 package.ReadInt() != 1 || package.ReadInt() != Protocol)
             {
                 return;
